@@ -1,0 +1,7 @@
+public enum CWClipboardBackend
+{
+    Auto,       // choose platform native plugin, else None
+    MacBundle,  // .bundle native (macOS)
+    WindowsDLL, // .dll native (Windows)
+    None
+}

@@ -1,0 +1,1 @@
+public enum CWFastOBJBackend { Auto, MacBundle, WindowsDLL, None }

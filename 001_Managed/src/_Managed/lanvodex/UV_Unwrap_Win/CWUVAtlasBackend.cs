@@ -1,0 +1,1 @@
+public enum CWUVAtlasBackend { Auto, MacBundle, WindowsDLL, None }

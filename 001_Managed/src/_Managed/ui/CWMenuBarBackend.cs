@@ -1,0 +1,6 @@
+public enum CWMenuBarBackend
+{
+    Auto,
+    MacBundle,
+    None
+}

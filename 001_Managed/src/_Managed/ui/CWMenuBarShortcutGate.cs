@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public static class CWMenuBarShortcutGate
+{
+    public static bool SuppressMenuOwnedShortcuts;
+
+}

@@ -12,7 +12,7 @@ public static class CWClipboardBridge
 
   private static CWClipboardBackend Resolve()
   {
-    if (Backend != CWClipboardBackend.None)
+    if (Backend != CWClipboardBackend.Auto)
       return Backend;
     return CWClipboardBackend.WindowsDLL;
   }

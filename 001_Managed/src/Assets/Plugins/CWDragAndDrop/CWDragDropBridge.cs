@@ -20,7 +20,7 @@ public static class CWDragDropBridge
 
   private static CWDragDropBackend Resolve()
   {
-    if (Backend != CWDragDropBackend.None)
+    if (Backend != CWDragDropBackend.Auto)
       return Backend;
     return CWDragDropBackend.WindowsDLL;
   }

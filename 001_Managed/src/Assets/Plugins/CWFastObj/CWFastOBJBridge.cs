@@ -26,7 +26,7 @@ public static class CWFastOBJBridge
 
   private static CWFastOBJBackend Resolve()
   {
-    if (Backend != CWFastOBJBackend.None)
+    if (Backend != CWFastOBJBackend.Auto)
       return Backend;
     return CWFastOBJBackend.WindowsDLL;
   }

@@ -44,8 +44,8 @@ static Block *Read(const char *target)
   return NULL;
 }
 
-// Reads a target off the X clipboard; NULL where the clipboard does not offer it (xclip answers any target).
-static Block *Fetch(const char *target)
+// Whether the X clipboard lists the target among its TARGETS (xclip answers any target it is asked for).
+static int Offered(const char *target)
 {
   Block *targets = target != NULL ? Read("TARGETS") : NULL;
   int offered = 0;
@@ -53,7 +53,13 @@ static Block *Fetch(const char *target)
   for (; line != NULL; line = strtok_r(NULL, "\r\n", &rest))
     offered |= strcmp(line, target) == 0;
   free(targets);
-  return offered ? Read(target) : NULL;
+  return offered;
+}
+
+// Reads a target off the X clipboard; NULL where the clipboard does not offer it.
+static Block *Fetch(const char *target)
+{
+  return Offered(target) ? Read(target) : NULL;
 }
 
 static const char *Target(unsigned int format)
@@ -98,12 +104,7 @@ unsigned int RegisterClipboardFormatW(const uint16_t *name)
   return name[0] == 'P' && name[1] == 'N' && name[2] == 'G' && name[3] == 0 ? CF_PNG : 0;
 }
 
-int IsClipboardFormatAvailable(unsigned int format)
-{
-  Block *block = Fetch(Target(format));
-  free(block);
-  return block != NULL;
-}
+int IsClipboardFormatAvailable(unsigned int format) { return Offered(Target(format)); }
 
 int OpenClipboard(void *owner) { return 1; }
 

@@ -77,7 +77,6 @@ public static class CWClipboardBridge
 
   public static bool TryGetImagePng(out byte[] png)
   {
-    png = null;
     png = TryGetNativePngBytes();
     if (png != null && png.Length > 0)
       return true;
@@ -492,7 +491,7 @@ public static class CWClipboardPngWindows
       if (hMem == IntPtr.Zero)
         return null;
       ulong size64 = GlobalSize(hMem).ToUInt64();
-      if (size64 == 0 || size64 > (ulong)MaxPngBytes)
+      if (size64 == 0 || size64 > MaxPngBytes)
         return null;
       p = GlobalLock(hMem);
       if (p == IntPtr.Zero)
